@@ -79,7 +79,7 @@ namespace Calnolio.Synctool.Library
         {
             try
             {
-                ClientContext context = GetContext(siteUrl);
+                using ClientContext context = GetContext(siteUrl);
                 List list = context.Web.Lists.GetByTitle(listName);
                 context.Load(list);
                 await context.ExecuteQueryAsync();
@@ -179,7 +179,7 @@ namespace Calnolio.Synctool.Library
             Dictionary<string, ListItem> existingListItemsInSharepoint = new Dictionary<string, ListItem>();
             try
             {
-                ClientContext context = GetContext(siteUrl);
+                using ClientContext context = GetContext(siteUrl);
                 List list = context.Web.Lists.GetByTitle(listName);
                 context.Load(list);
                 context.Load(list.Fields);
@@ -504,7 +504,7 @@ namespace Calnolio.Synctool.Library
             try
             {
                 _logger.Information("Deleting All Item From Site: | List: " + listName);
-                ClientContext cc = GetContext(siteUrl);
+                using ClientContext cc = GetContext(siteUrl);
                 Web web = cc.Web;
                 cc.Load(web);
                 cc.Site.RootWeb.ListExists(listName);
@@ -560,10 +560,10 @@ namespace Calnolio.Synctool.Library
                         errorCount++;
                         _logger.Error(ex, "Exeception occured while removing all items" + ex.Message);
                         query_count = query_count / 2;
-                        // Five consecutive failures end the loop without throwing. errorCount
+                        // Five consecutive failures end the loop by rethrowing. errorCount
                         // resets after each successful batch, so only an unbroken run of failures
                         // stops it.
-                        if (errorCount == 5) repeat = false;
+                        if (errorCount == 5) throw;
                     }
                 }
                 _logger.Information("All records deleted ...");
@@ -583,7 +583,7 @@ namespace Calnolio.Synctool.Library
             try
             {
                 _logger.Information("Deleting Items From Site: | List: " + listName + " FilterQuery - " + filterValue);
-                ClientContext cc = GetContext(siteUrl);
+                using ClientContext cc = GetContext(siteUrl);
                 Web web = cc.Web;
                 cc.Load(web);
                 cc.Site.RootWeb.ListExists(listName);
@@ -623,9 +623,8 @@ namespace Calnolio.Synctool.Library
                         errorCount++;
                         _logger.Error(ex, "Exeception occured while removing items" + ex.Message);
                         query_count = query_count / 2;
-                        // After five failed passes the method returns normally, even though items
-                        // may remain.
-                        if (errorCount == 5) repeat = false;
+                        // After five failed passes the last error is rethrown, as items may remain.
+                        if (errorCount == 5) throw;
                     }
                 }
                 _logger.Information("Records deleted ...");
@@ -645,16 +644,18 @@ namespace Calnolio.Synctool.Library
 
             // The first line is the header and is assumed to exist, so an empty file makes
             // lines[0] throw. Headers and values are trimmed here, unlike in UpdateRecords.
+            // Blank lines are skipped and a line with fewer values leaves the rest empty.
             var headers = lines[0].Split(';').Select(h => h.Trim()).ToList();
             for (int i = 1; i < lines.Count; i++)
             {
+                if (string.IsNullOrWhiteSpace(lines[i])) continue;
                 var values = lines[i].Split(';');
                 var record = new Dictionary<string, string>();
 
                 for (int j = 0; j < headers.Count; j++)
                 {
                     // Trim each value
-                    record[headers[j]] = values[j].Trim();
+                    record[headers[j]] = j < values.Length ? values[j].Trim() : "";
                 }
 
                 records.Add(record);

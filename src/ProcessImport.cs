@@ -251,27 +251,6 @@ namespace Calnolio.Synctool.Library
                     if (!string.IsNullOrEmpty(viewName))
                     {
                         bool shouldProcess = true;
-                        // Here the clear runs before the view is loaded, so the list is emptied
-                        // even if the view step later yields no file.
-                        if (clearList)
-                        {
-                            shouldProcess = false;
-                            listItem.Message = "Lijst opschonen";
-                            await _notifier.SendListStatus(_tenant, listNames);
-
-                            logger.Information("Clearning the sharepoint list");
-                            if (clearList)
-                            {
-                                CSVImporter objImport = new CSVImporter(logger, _configuration);
-                                // No filter is passed besides a 1000-row limit, so the delete is
-                                // not narrowed to any subset of the list.
-                                await objImport.DeleteFilterItems(_sharePointUrl, listItem.Name, "<View><RowLimit>1000</RowLimit></View>");
-                            }
-                            logger.Information("Clearned the sharepoint list");
-                            listItem.Message = "Lijst opgeschoond";
-                            await _notifier.SendListStatus(_tenant, listNames);
-                            shouldProcess = true;
-                        }
                         if(shouldProcess)
                         {
                             logger.Information("Getting the view");
@@ -293,6 +272,27 @@ namespace Calnolio.Synctool.Library
                         
 
                         var viewFile = Path.Combine(_viewDirectory, _tenant + @"\" + listItem.Name + "-" + jobId + ".txt");
+                        // The clear runs only once the view file exists, so a failed view load
+                        // never empties the list.
+                        if (clearList && File.Exists(viewFile))
+                        {
+                            shouldProcess = false;
+                            listItem.Message = "Lijst opschonen";
+                            await _notifier.SendListStatus(_tenant, listNames);
+
+                            logger.Information("Clearning the sharepoint list");
+                            if (clearList)
+                            {
+                                CSVImporter objImport = new CSVImporter(logger, _configuration);
+                                // No filter is passed besides a 1000-row limit, so the delete is
+                                // not narrowed to any subset of the list.
+                                await objImport.DeleteFilterItems(_sharePointUrl, listItem.Name, "<View><RowLimit>1000</RowLimit></View>");
+                            }
+                            logger.Information("Clearned the sharepoint list");
+                            listItem.Message = "Lijst opgeschoond";
+                            await _notifier.SendListStatus(_tenant, listNames);
+                            shouldProcess = true;
+                        }
                         if (File.Exists(viewFile))
                         {
                             logger.Information("Started importing the view data");
@@ -313,12 +313,14 @@ namespace Calnolio.Synctool.Library
                             {
                                 listItem.Message = $"Geïmporteerd met een fout. Records gesynchroniseerd [{addedRecords + updatedRecords,4} / {totalRecords,4} ]";
                                 listItem.Color = "red";
+                                listItem.IsErrorOccured = true;
                             }
                         }
                         else
                         {
                             listItem.Color = "red";
                             listItem.Progress = 100;
+                            listItem.IsErrorOccured = true;
                             listItem.Message = "Weergave niet gegenereerd. Controleer de logs op databaseverbinding of fouten in de configuratie.";
                             logger.Error("View not generated. Check logs for database connection or error in configuration");
                         }
@@ -331,6 +333,7 @@ namespace Calnolio.Synctool.Library
                     {
                         listItem.Color = "red";
                         listItem.Progress = 100;
+                        listItem.IsErrorOccured = true;
                         listItem.Message = "Weergave is niet geconfigureerd voor de lijst.";
                         logger.Error("View is not configured for the list.");
                         await _notifier.SendListStatus(_tenant, listNames);
@@ -341,6 +344,7 @@ namespace Calnolio.Synctool.Library
 
                     logger.Error(ex, "Importing failed due to " + ex.Message);
                     listItem.Color = "red";
+                    listItem.IsErrorOccured = true;
                     listItem.Progress = 100;
                     listItem.Message = ex.Message;
                     // Unlike the start-point path, the error state is pushed to the client here

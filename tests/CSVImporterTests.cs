@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Calnolio.Synctool.Library;
 using Serilog;
 using Serilog.Core;
@@ -17,6 +18,22 @@ namespace Calnolio.Synctool.Tests
             public void Emit(LogEvent logEvent) => Lines.Add(logEvent.RenderMessage());
         }
 
+        /// <summary>
+        /// Locks the list file, as a locked item would, once a delete pass has loaded its items.
+        /// </summary>
+        private sealed class LockingSink : ILogEventSink
+        {
+            public string? ListFile { get; set; }
+
+            public FileStream? Lock { get; set; }
+
+            public void Emit(LogEvent logEvent)
+            {
+                if (ListFile != null && Regex.IsMatch(logEvent.RenderMessage(), @"^Deleting \d"))
+                    Lock ??= File.Open(ListFile, FileMode.Open, FileAccess.Read, FileShare.None);
+            }
+        }
+
         private static string CsvFile(TestWorld world, params string[] lines)
         {
             var path = Path.Combine(world.Temp, Guid.NewGuid() + ".txt");
@@ -29,7 +46,8 @@ namespace Calnolio.Synctool.Tests
         {
             var world = new TestWorld();
             world.MakeList("Projects", TestWorld.ProjectFields);
-            var csv = CsvFile(world, new[] { "Naam;ProjectID" }.Concat(Enumerable.Range(1, 12).Select(i => $"Row {i};{i}")).ToArray());
+            // A blank line between rows and a last row without its separator are read as well.
+            var csv = CsvFile(world, new[] { "Naam;ProjectID" }.Concat(Enumerable.Range(1, 12).Select(i => i == 6 ? "Row 6;6\n" : i == 12 ? "Row 12" : $"Row {i};{i}")).ToArray());
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -94,6 +112,17 @@ namespace Calnolio.Synctool.Tests
 
             Assert.Empty(world.Items("All"));
             Assert.Equal(new[] { "Item 3", "Item 6" }, world.Titles("Filtered"));
+
+            // Deletes that keep failing end in an error, not in a normal return.
+            world.MakeList("Locked", TestWorld.ProjectFields, "[" + items + "]");
+            var sink = new LockingSink { ListFile = world.ListFile("Locked") };
+            var locked = new CSVImporter(new LoggerConfiguration().WriteTo.Sink(sink).CreateLogger(), world.Config);
+            await Assert.ThrowsAnyAsync<IOException>(() => locked.DeleteAllItems(world.SiteUrl, "Locked"));
+            sink.Lock!.Dispose();
+            sink.Lock = null;
+            await Assert.ThrowsAnyAsync<IOException>(() => locked.DeleteFilterItems(world.SiteUrl, "Locked", "<View><RowLimit>2</RowLimit></View>"));
+            sink.Lock!.Dispose();
+            Assert.Equal(7, world.Items("Locked").Count);
         }
     }
 }

@@ -64,9 +64,10 @@ namespace Calnolio.Synctool.Tests
             Assert.Equal(("red", "Weergave is niet geconfigureerd voor de lijst."), (noView[0].Color, noView[0].Message));
 
             var missingView = TestWorld.Statuses("Projects");
-            await world.Import().ProcessLists(missingView, "Projects", "vwMissing", "job2", false);
+            await world.Import().ProcessLists(missingView, "Projects", "vwMissing", "job2", true);
             Assert.Equal("red", missingView[0].Color);
             Assert.StartsWith("Weergave niet gegenereerd", missingView[0].Message);
+            Assert.Equal(new[] { "Keep" }, world.Titles("Projects"));
 
             var startPoint = TestWorld.Statuses("Projects");
             await world.Import().ProcessStartPoints(startPoint, "Projects", "vwMissing", "job3", true, 1, 0);

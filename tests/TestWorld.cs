@@ -60,7 +60,7 @@ namespace Calnolio.Synctool.Tests
             command.ExecuteNonQuery();
         }
 
-        private string ListFile(string title) => Path.Combine(StubRoot, Tenant + ".sharepoint.com", "sites", "sync", title + ".json");
+        public string ListFile(string title) => Path.Combine(StubRoot, Tenant + ".sharepoint.com", "sites", "sync", title + ".json");
 
         public void MakeList(string title, string fields, string items = "[]")
         {

@@ -6,7 +6,7 @@ namespace Microsoft.SharePoint.Client
     /// <summary>
     /// One site. Loads, updates and deletes are queued and run in order at ExecuteQuery.
     /// </summary>
-    public class ClientContext
+    public class ClientContext : IDisposable
     {
         private readonly List<Action> _pending = new List<Action>();
 
@@ -51,6 +51,11 @@ namespace Microsoft.SharePoint.Client
             ExecuteQuery();
             return Task.CompletedTask;
         }
+
+        /// <summary>
+        /// Drops what is still queued; nothing else is held open.
+        /// </summary>
+        public void Dispose() => _pending.Clear();
     }
 
     public abstract class ClientObject
