@@ -219,15 +219,15 @@ namespace Calnolio.Synctool.Library
                         //Unquie Id Field
                         // Find columns with "ID" or "Id" in the column name
                         //Looping through datatable column names to get key fields
-                        foreach (DataColumn dt in table.Columns)
+                        foreach (DataColumn column in table.Columns)
                         {
                             // The match is case-sensitive and on a substring, so any header
                             // containing "ID" or "Id" becomes part of the match key. For example,
                             // "Valid" matches but "id" does not. If no header matches, every key
                             // is just "KEY".
-                            if (dt.ColumnName.Contains("ID") || dt.ColumnName.Contains("Id"))
+                            if (column.ColumnName.Contains("ID") || column.ColumnName.Contains("Id"))
                             {
-                                uniqueKeyFields.Add(dt.ColumnName);
+                                uniqueKeyFields.Add(column.ColumnName);
                             }
                         }
 
@@ -268,7 +268,7 @@ namespace Calnolio.Synctool.Library
 
                     _logger.Information("Updating or Adding items");
                     csvRecordCount = table.Rows.Count;
-                    foreach (DataRow dt in table.Rows)
+                    foreach (DataRow row in table.Rows)
                     {
                         try
                         {
@@ -280,7 +280,7 @@ namespace Calnolio.Synctool.Library
                             // order, as the item keys above. Both sides must produce identical
                             // strings, for example "KEY-12-A", for a row to be matched as an
                             // update.
-                            var key = GetKey(table, dt, uniqueKeyFields);
+                            var key = GetKey(table, row, uniqueKeyFields);
                             bool addItem = false;
                             _logger.Information("Processing record : " + key + "                                          ");
 
@@ -332,16 +332,16 @@ namespace Calnolio.Synctool.Library
                                             // name exactly and case-sensitively. If no field
                                             // matches, isDate stays false and the value is written
                                             // as text.
-                                            Field firstOrDefault = sharePointFields.FirstOrDefault(obj => obj.InternalName.Equals(tempField));
-                                            if (firstOrDefault != null)
+                                            Field sharePointField = sharePointFields.FirstOrDefault(obj => obj.InternalName.Equals(tempField));
+                                            if (sharePointField != null)
                                             {
-                                                isDate = firstOrDefault.FieldTypeKind.Equals(FieldType.DateTime);
+                                                isDate = sharePointField.FieldTypeKind.Equals(FieldType.DateTime);
                                             }
                                             // An empty cell only clears the item's value when
                                             // updating. Date fields are set to null rather than ""
                                             // because an empty string is not a valid DateTime. On
                                             // insert, an empty cell leaves the field unset.
-                                            if (dt[field].Equals(""))
+                                            if (row[field].Equals(""))
                                             {
                                                 message += ",";
                                                 if (update)
@@ -370,10 +370,10 @@ namespace Calnolio.Synctool.Library
                                                     {
                                                         culture = new System.Globalization.CultureInfo("nl-NL");
                                                     }
-                                                    listItem[tempField] = System.Convert.ToDateTime(dt[field], culture);
+                                                    listItem[tempField] = System.Convert.ToDateTime(row[field], culture);
                                                 }
                                                 else
-                                                    listItem[tempField] = dt[field];
+                                                    listItem[tempField] = row[field];
 
                                                 message = message + "," + System.Convert.ToString(listItem[tempField]);
 
