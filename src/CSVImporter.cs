@@ -553,7 +553,7 @@ namespace Calnolio.Synctool.Library
                             errorCount = 0;
                         }
 
-                        repeat = (actualCount != 0 ? true : false);
+                        repeat = actualCount != 0;
                     }
                     catch (Exception ex)
                     {
@@ -616,7 +616,7 @@ namespace Calnolio.Synctool.Library
                         listItems = list.GetItems(camlQuery);
                         cc.Load(listItems);
                         cc.ExecuteQuery();
-                        repeat = (listItems.Count != 0 ? true : false);
+                        repeat = listItems.Count != 0;
                     }
                     catch (Exception ex)
                     {

@@ -1,5 +1,3 @@
-using Calnolio.Synctool.Library;
-
 namespace Calnolio.Synctool.Library
 {
     public interface INotificationSender

@@ -59,11 +59,9 @@ namespace Calnolio.Synctool.Library
 
             if (listItem != null)
             {
-                int jobItemId = startPointID;
-
                 // Start item and job id both go into the file name, so each start item of the same
                 // list gets its own log.
-                var logFileName = Path.Combine(logPath, listItem.Name + "-" + jobItemId.ToString() + "-" + jobId + ".txt");
+                var logFileName = Path.Combine(logPath, listItem.Name + "-" + startPointID.ToString() + "-" + jobId + ".txt");
                 // Unbuffered with a 1 GiB cap (1024 * 1024 * 1024 bytes), so lines already written
                 // stay on disk if the run fails midway.
                 var logger = new LoggerConfiguration()
@@ -71,7 +69,7 @@ namespace Calnolio.Synctool.Library
                     .CreateLogger();
 
 
-                logger.Information("Processing list {@listItem} for JobID {@jobId} for StartPoint {@jobItemId}", listItem.Name, jobId, jobItemId);
+                logger.Information("Processing list {@listItem} for JobID {@jobId} for StartPoint {@jobItemId}", listItem.Name, jobId, startPointID);
 
                 try
                 {
@@ -89,9 +87,9 @@ namespace Calnolio.Synctool.Library
 
                     SyncTool st = new SyncTool();
 
-                    var jobItemName = st.GetItemName(jobItemId, _connectionString);
+                    var jobItemName = st.GetItemName(startPointID, _connectionString);
 
-                    listItem.StartPointItem = jobItemId;
+                    listItem.StartPointItem = startPointID;
                     listItem.StartPointItemName = jobItemName;
                     listItem.CurrentStartPointItemIndex = index;
 
@@ -107,7 +105,7 @@ namespace Calnolio.Synctool.Library
                         SyncTool syncTool = new SyncTool();
                         // The filter it returns limits both the delete and the update to this
                         // start item's records.
-                        string filterCondition = syncTool.GetViewTest(jobItemId, jobId, _tenant, viewName, listItem.Name, _connectionString, _viewDirectory);
+                        string filterCondition = syncTool.GetViewTest(startPointID, jobId, _tenant, viewName, listItem.Name, _connectionString, _viewDirectory);
 
                         logger.Information("Retrived the view");
                         listItem.Message = "Lijst opschonen";
@@ -116,7 +114,7 @@ namespace Calnolio.Synctool.Library
 
                         // This path must match the one the view step writes to: tenant folder,
                         // then list, start item and job id.
-                        var viewFile = Path.Combine(_viewDirectory, _tenant + @"\" + listItem.Name + "-" + jobItemId + "-" + jobId + ".txt");
+                        var viewFile = Path.Combine(_viewDirectory, _tenant + @"\" + listItem.Name + "-" + startPointID + "-" + jobId + ".txt");
                         bool shouldProcess = true;
 
                         // Clearing happens only when the view file exists, so a failed view load
@@ -372,7 +370,7 @@ namespace Calnolio.Synctool.Library
         /// </summary>
         public async Task WriteToFile(Status listItem, string jobId)
         {
-            List<Calnolio.Synctool.Library.Status> statusListNames = new List<Status>();
+            List<Status> statusListNames = new List<Status>();
 
             var jobPath = Path.Combine(_jobDirectory, _tenant);
 
